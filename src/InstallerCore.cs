@@ -15,6 +15,8 @@ using System.Windows.Forms;
 
 namespace MelraLia
 {
+    public sealed class ArchiveRelease { public int schema { get; set; } public string channel { get; set; } public long size { get; set; } public long expanded_size { get; set; } public string sha256 { get; set; } public string url { get; set; } }
+
     /// <summary>
     /// Fetches a signed release description, downloads and checks the archive, and extracts it into
     /// a folder that must not exist yet. Any failure throws IOException and leaves the destination
@@ -31,7 +33,7 @@ namespace MelraLia
         /// </summary>
         public static ArchiveRelease Parse(string body)
         {
-            var envelope = json.Deserialize<BootstrapEnvelope>(body);
+            var envelope = json.Deserialize<Envelope>(body);
             var raw = Convert.FromBase64String(envelope.payload);
             using (var rsa = new RSACryptoServiceProvider())
             {
