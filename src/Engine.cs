@@ -17,6 +17,9 @@ namespace MelraLia {
  public sealed class Envelope { public string payload { get; set; } public string signature { get; set; } }
  public sealed class Step { public string path { get; set; } public bool original { get; set; } }
  public sealed class Journal { public string backup { get; set; } public List<Step> steps { get; set; } }
+ public static class PublicKey {
+  public static string Xml = "<RSAKeyValue><Modulus>0KJ8AJt07oMUOSJxvDP2jJu4M00XvBOl4EaSG+5sckLxWumRLXZWYm1pZcyU51F4oeqoyG/S+DCf2Qo88jAqRx2mQda2rUtYw587xM/80iA8gZ1vEjuGk6glRXE4eO90F53BpqzVQAdxoU6TZORpt6KLh3NO0gIDdPLhLytzGJRs6QH8S1uXQVU1P4556T3MjXk5ljx+EJT8zY7NDUj6Mpn9SAV3OxD+hwG1jdp2G3teL/uj3WTCvAKsnCmyJ0fvTUGefZtfB1k/ynSV9GUNVAfA7B2OaF8F2XjgiX+c65IGiimF4BMJ/9G2wYhalGju9hplWzS6D4nuG4SFLcVOqw==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+ }
  public static class Engine {
   public const string Site = "https://game-updates.example";
   public const string Channel = "MELRALIA_V1";
@@ -65,9 +68,8 @@ namespace MelraLia {
   public static Release Parse(string text) {
    if (text.Length > 2 * 1024 * 1024) throw new IOException("Manifest prea mare.");
    Envelope e = Json.Deserialize<Envelope>(text); if (e == null) throw new IOException("Manifest invalid."); byte[] payload = Convert.FromBase64String(e.payload), sig = Convert.FromBase64String(e.signature);
-   const string pub = "<RSAKeyValue><Modulus>0KJ8AJt07oMUOSJxvDP2jJu4M00XvBOl4EaSG+5sckLxWumRLXZWYm1pZcyU51F4oeqoyG/S+DCf2Qo88jAqRx2mQda2rUtYw587xM/80iA8gZ1vEjuGk6glRXE4eO90F53BpqzVQAdxoU6TZORpt6KLh3NO0gIDdPLhLytzGJRs6QH8S1uXQVU1P4556T3MjXk5ljx+EJT8zY7NDUj6Mpn9SAV3OxD+hwG1jdp2G3teL/uj3WTCvAKsnCmyJ0fvTUGefZtfB1k/ynSV9GUNVAfA7B2OaF8F2XjgiX+c65IGiimF4BMJ/9G2wYhalGju9hplWzS6D4nuG4SFLcVOqw==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
    // The signature covers the raw payload bytes and is checked before anything in them is parsed.
-   using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider()) { rsa.FromXmlString(pub); if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), sig)) throw new IOException("Semnatura actualizarii nu este valida."); }
+   using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider()) { rsa.FromXmlString(PublicKey.Xml); if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), sig)) throw new IOException("Semnatura actualizarii nu este valida."); }
    // The strict decoder throws on invalid UTF-8 instead of substituting characters.
    var release = Json.Deserialize<Release>(new UTF8Encoding(false, true).GetString(payload)); Validate(release); return release;
   }

@@ -285,9 +285,4 @@ namespace MelraLia
             Application.Run(new InstallerWindow());
         }
     }
-
-    public static class PublicKey
-    {
-        public const string Xml = "<RSAKeyValue><Modulus>0KJ8AJt07oMUOSJxvDP2jJu4M00XvBOl4EaSG+5sckLxWumRLXZWYm1pZcyU51F4oeqoyG/S+DCf2Qo88jAqRx2mQda2rUtYw587xM/80iA8gZ1vEjuGk6glRXE4eO90F53BpqzVQAdxoU6TZORpt6KLh3NO0gIDdPLhLytzGJRs6QH8S1uXQVU1P4556T3MjXk5ljx+EJT8zY7NDUj6Mpn9SAV3OxD+hwG1jdp2G3teL/uj3WTCvAKsnCmyJ0fvTUGefZtfB1k/ynSV9GUNVAfA7B2OaF8F2XjgiX+c65IGiimF4BMJ/9G2wYhalGju9hplWzS6D4nuG4SFLcVOqw==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-    }
 }
