@@ -116,7 +116,8 @@ namespace MelraLia.Stubs
                 Assembly program = Assembly.LoadFrom(exe);
                 program.GetType("MelraLia.PublicKey").GetField("Xml").SetValue(null, standIn.PublicKeyXml);
                 if (args[0] == "update") program.GetType("MelraLia.Engine").GetField("Root").SetValue(null, Path.GetDirectoryName(exe));
-                var main = new Thread(() => program.EntryPoint.Invoke(null, program.EntryPoint.GetParameters().Length == 0 ? null : new object[] { new string[0] }));
+                // Both programs start from a parameterless Main.
+                var main = new Thread(() => program.EntryPoint.Invoke(null, null));
                 main.SetApartmentState(ApartmentState.STA); main.Start(); main.Join();
             }
             return 0;
