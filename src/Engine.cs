@@ -174,7 +174,7 @@ namespace MelraLia {
    Preflight(changed);
    int done = 0;
    // For example, with 4 changed files, done = 1 and n = 50 gives 20 + 65 × 1.5 / 4 = 44.
-   foreach (Entry f in changed) { status("Descarc: " + f.path, 20); Download(f, n => status("Descarc: " + f.path, (int)(20 + 65 * (done + n / 100.0) / changed.Count))); done++; }
+   foreach (Entry f in changed) { status("Descarc: " + f.path, 20 + 65 * done / changed.Count); Download(f, n => status("Descarc: " + f.path, (int)(20 + 65 * (done + n / 100.0) / changed.Count))); done++; }
    // Downloads can take long, so the game is checked again before any client file is replaced.
    if (GameOpen()) throw new IOException("Jocul a fost pornit intre timp. Inchide-l si reincearca.");
    // File locks and permissions may have changed during the download.
