@@ -246,7 +246,9 @@ namespace MelraLia
                         if (!IsDisposed) BeginInvoke(new Action(() => { state.Text = message; bar.Value = Math.Max(0, Math.Min(100, value)); }));
                     }));
                     MessageBox.Show(this, "Clientul este instalat. Pornesc verificarea actualizărilor din:\n" + dest, "BRAVANIX");
-                    Process.Start(new ProcessStartInfo { WorkingDirectory = dest, FileName = Path.Combine(dest, "BRAVANIX.exe"), UseShellExecute = true });
+                    // The client is installed by now, so a failed start is reported apart from the install.
+                    try { Process.Start(new ProcessStartInfo { WorkingDirectory = dest, FileName = Path.Combine(dest, "BRAVANIX.exe"), UseShellExecute = true }); }
+                    catch (Exception ex) { MessageBox.Show(this, "Clientul este instalat, dar BRAVANIX.exe nu a pornit: " + ex.Message + "\nPornește-l din:\n" + dest, "BRAVANIX"); }
                     // busy is cleared before Close so the FormClosing handler does not cancel it.
                     busy = false; Close();
                 }
