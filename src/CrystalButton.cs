@@ -50,16 +50,9 @@ namespace MelraLia {
             }
         }
         protected override void OnMouseUp(System.Windows.Forms.MouseEventArgs e) {
-            bool flag;
-            if (this.pressed && e.Button == System.Windows.Forms.MouseButtons.Left) {
-                flag = this.ClientRectangle.Contains(e.Location);
-            }
-            else {
-                flag = false;
-            }
             // The outcome is read before pressed is reset and capture is released, since both feed
             // into it.
-            bool invoke = flag;
+            bool invoke = this.pressed && e.Button == System.Windows.Forms.MouseButtons.Left && this.ClientRectangle.Contains(e.Location);
             this.pressed = false;
             this.Capture = false;
             base.OnMouseUp(e);
@@ -122,21 +115,21 @@ namespace MelraLia {
             }
         }
         protected override System.Windows.Forms.AccessibleObject CreateAccessibilityInstance() {
-            return new CrystalButton.CrystalAccessibleObject(this);
+            return new CrystalAccessibleObject(this);
         }
         /// <summary>
         /// Builds a rounded rectangle from four corner arcs, clockwise from the top left. The
         /// rectangle must be at least 2*radius wide and high, or the arcs overlap.
         /// </summary>
         private static System.Drawing.Drawing2D.GraphicsPath ButtonShape(System.Drawing.RectangleF r, float radius) {
-            System.Drawing.Drawing2D.GraphicsPath gP = new System.Drawing.Drawing2D.GraphicsPath();
+            System.Drawing.Drawing2D.GraphicsPath shape = new System.Drawing.Drawing2D.GraphicsPath();
             float diameter = radius * 2.0f;
-            gP.AddArc(r.X, r.Y, diameter, diameter, 180.0f, 90.0f);
-            gP.AddArc(r.Right - diameter, r.Y, diameter, diameter, 270.0f, 90.0f);
-            gP.AddArc(r.Right - diameter, r.Bottom - diameter, diameter, diameter, 0.0f, 90.0f);
-            gP.AddArc(r.X, r.Bottom - diameter, diameter, diameter, 90.0f, 90.0f);
-            gP.CloseFigure();
-            return gP;
+            shape.AddArc(r.X, r.Y, diameter, diameter, 180.0f, 90.0f);
+            shape.AddArc(r.Right - diameter, r.Y, diameter, diameter, 270.0f, 90.0f);
+            shape.AddArc(r.Right - diameter, r.Bottom - diameter, diameter, diameter, 0.0f, 90.0f);
+            shape.AddArc(r.X, r.Bottom - diameter, diameter, diameter, 90.0f, 90.0f);
+            shape.CloseFigure();
+            return shape;
         }
         protected override void OnPaintBackground(System.Windows.Forms.PaintEventArgs e) {
             if (this.Parent == null) {
@@ -148,7 +141,7 @@ namespace MelraLia {
             try {
                 // Paints the parent's background and content into this control, shifted by
                 // Left/Top, so the corners outside the rounded face show the parent through them.
-                e.Graphics.TranslateTransform((float)-this.Left, (float)-this.Top);
+                e.Graphics.TranslateTransform(-this.Left, -this.Top);
                 System.Drawing.Rectangle visibleRect = e.ClipRectangle;
                 // The clip rectangle is moved into parent coordinates to match the translated
                 // Graphics. For example, a control at (30, 10) turns clip (0, 0) into (30, 10).
@@ -197,13 +190,13 @@ namespace MelraLia {
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-            float maxX = (float)(this.Width - 1);
-            float maxY = (float)(this.Height - 1);
+            float maxX = this.Width - 1;
+            float maxY = this.Height - 1;
             bool glyphButton = (this.Glyph != null) && (this.Glyph.Length > 0);
             // Glyph buttons are scaled against a 29 px tall design and text buttons against a 45
             // px one. For example, a 58 px glyph button gets scale 2, which gives margin 4 and
             // radius 10.
-            float designScale = (float)this.Height / (glyphButton ? 29.0f : 45.0f);
+            float designScale = this.Height / (glyphButton ? 29.0f : 45.0f);
             float outerMargin = System.Math.Max(2.0f, designScale * 2.0f);
             float cornerRadius = System.Math.Max(4.0f, 5.0f * designScale);
             // Width-1 and Height-1 keep the right and bottom stroke inside the client area. For
@@ -229,7 +222,7 @@ namespace MelraLia {
                 }
                 // The gradient spans the whole control height rather than just the path, so the
                 // face bounds cut into it.
-                using (System.Drawing.Drawing2D.LinearGradientBrush fill = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.PointF(0f, 0f), new System.Drawing.PointF(0f, (float)this.Height), light, dark)) {
+                using (System.Drawing.Drawing2D.LinearGradientBrush fill = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.PointF(0f, 0f), new System.Drawing.PointF(0f, this.Height), light, dark)) {
                     g.FillPath(fill, path);
                 }
                 // The wide dark stroke is drawn first and the narrower coloured edge on top of it,
@@ -265,13 +258,13 @@ namespace MelraLia {
             if (glyphButton) {
                 // The glyph uses the central half of the control. For example, a 40x40 button
                 // draws it in a 20x20 box at (10, 10).
-                DrawGlyph(g, this.Glyph, new System.Drawing.RectangleF((float)this.Width * 0.25f, (float)this.Height * 0.25f, (float)this.Width * 0.5f, (float)this.Height * 0.5f), fg);
+                DrawGlyph(g, this.Glyph, new System.Drawing.RectangleF(this.Width * 0.25f, this.Height * 0.25f, this.Width * 0.5f, this.Height * 0.5f), fg);
             }
             else {
                 using (System.Drawing.SolidBrush textBrush = new System.Drawing.SolidBrush(fg))
                 using (System.Drawing.StringFormat format = new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center, LineAlignment = System.Drawing.StringAlignment.Center }) {
                     // The text box is inset 4 px on each side and 1 px top and bottom.
-                    g.DrawString(this.Text, this.Font, textBrush, new System.Drawing.RectangleF(4f, 1f, (float)(this.Width - 8), (float)(this.Height - 2)), format);
+                    g.DrawString(this.Text, this.Font, textBrush, new System.Drawing.RectangleF(4f, 1f, this.Width - 8, this.Height - 2), format);
                 }
             }
         }
