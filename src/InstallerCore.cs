@@ -112,10 +112,10 @@ namespace MelraLia
             using (var r = Fetch(Site + "/downloads/client-release.json"))
             using (var reader = new StreamReader(r.GetResponseStream()))
             {
-                // Reads one char past the 1 MiB cap so an oversized body can be detected. The
-                // limit counts chars, not bytes, and matches MaxJsonLength.
-                var body = new char[1024 * 1024 + 1]; int read = reader.ReadBlock(body, 0, body.Length);
-                if (read > 1024 * 1024) throw new IOException("Manifest prea mare.");
+                // Reads one char past MaxJsonLength so an oversized body can be detected. The
+                // limit counts chars, not bytes.
+                var body = new char[json.MaxJsonLength + 1]; int read = reader.ReadBlock(body, 0, body.Length);
+                if (read > json.MaxJsonLength) throw new IOException("Manifest prea mare.");
                 release = Parse(new string(body, 0, read));
             }
 
